@@ -1,0 +1,73 @@
+/*
+ * Shortens a link through the public link-shortening service's REST endpoint. It returns the
+ * original link when the HTTP call throws or answers with a non-OK status.
+ */
+using Newtonsoft.Json;
+using System;
+using System.IO;
+using System.Net;
+using System.Text;
+using System.Web;
+
+namespace syntax.Net.Web
+{
+	public class Bitly
+	{
+		public Bitly()
+		{
+		}
+
+		/// <summary>
+		/// The long link is URL-encoded so that any &amp; or ? inside it stays part of the longUrl
+		/// parameter and doesn't split the query.
+		/// </summary>
+		public static String shortenUrl(string longUrl, string accessToken)
+		{
+			string ret = "";
+
+			HttpWebRequest request = (HttpWebRequest)WebRequest.Create(
+				String.Format("https://api-ssl.bitly.com/v3/shorten?access_token={0}&longUrl={1}", accessToken, HttpUtility.UrlEncode(longUrl)));
+			// Timeout is in milliseconds, so a call waits at most ten seconds; on timeout a
+			// WebException lands in the catch block.
+			request.Timeout = 10000;
+
+			try
+			{
+				HttpWebResponse response = (HttpWebResponse)request.GetResponse();
+
+				Convert.ToString((int)response.StatusCode);
+				if (response.StatusCode == System.Net.HttpStatusCode.OK)
+				{
+					Stream responseStream = response.GetResponseStream();
+					StreamReader readStream = new StreamReader(responseStream, Encoding.UTF8);
+					var responseString = readStream.ReadToEnd();
+					readStream.Close();
+					dynamic jsonResponse = JsonConvert.DeserializeObject(responseString);
+					// The service reports its own status in the JSON body, so HTTP 200 alone isn't
+					// taken as success; the short link is read from data.url.
+					if (Convert.ToInt32(jsonResponse["status_code"].Value) == 200)
+					{
+						ret = Convert.ToString(jsonResponse["data"]["url"].Value);
+					}
+					return ret;
+				}
+				else
+				{
+					return longUrl; // Return the original string.
+				}
+			}
+			catch (WebException webEx)
+			{
+				if (webEx.Response != null)
+				{
+					using (var stream = webEx.Response.GetResponseStream())
+					using (var reader = new StreamReader(stream, Encoding.GetEncoding("utf-8")))
+					{
+						var response = reader.ReadToEnd();
+					}
+				}
+				return longUrl;
+			}
+		}
+	}
+}
