@@ -13,6 +13,8 @@ namespace System.Runtime.CompilerServices;
 [AttributeUsage(AttributeTargets.Module, AllowMultiple = false, Inherited = false)]
 internal sealed partial class RefSafetyRulesAttribute : Attribute
 {
+    public readonly int Version;
+
     public RefSafetyRulesAttribute(int k)
     {
         this.Version = k;

@@ -13,6 +13,11 @@ namespace syntax.Net.Web
 {
 	public class Bitly
 	{
+		/// <summary>
+		/// The shorten endpoint that shortenUrl sends its query to; a caller may point it elsewhere.
+		/// </summary>
+		public static string ShortenEndpoint = "https://api-ssl.bitly.com/v3/shorten";
+
 		public Bitly()
 		{
 		}
@@ -26,7 +31,7 @@ namespace syntax.Net.Web
 			string ret = "";
 
 			HttpWebRequest request = (HttpWebRequest)WebRequest.Create(
-				String.Format("https://api-ssl.bitly.com/v3/shorten?access_token={0}&longUrl={1}", accessToken, HttpUtility.UrlEncode(longUrl)));
+				String.Format("{0}?access_token={1}&longUrl={2}", ShortenEndpoint, accessToken, HttpUtility.UrlEncode(longUrl)));
 			// Timeout is in milliseconds, so a call waits at most ten seconds; on timeout a
 			// WebException lands in the catch block.
 			request.Timeout = 10000;

@@ -522,6 +522,26 @@ namespace syntax.Net.Web
             webRequest.UserAgent = RequestUserAgent;
             // Gzip and deflate bodies are decompressed before GetUrl reads them.
             webRequest.AutomaticDecompression = (DecompressionMethods.Deflate | DecompressionMethods.GZip);
+            // The bind callback and the limits go to the ServicePoint that all requests to this
+            // host and port share; runtimes that throw on its members only get a warning logged.
+            try
+            {
+                // The callback is installed for balancing over a non-empty list, or for a fixed
+                // IpAdress.
+                if (BalanceTraffic && LoadBalancerIPs != null && !LoadBalancerIPs.IsEmpty || IpAdress != null)
+                {
+                    webRequest.ServicePoint.BindIPEndPointDelegate = new BindIPEndPoint(BindIPEndPointCallback);
+                }
+                webRequest.ServicePoint.ConnectionLimit = ServicePointConnectionLimit;
+                webRequest.ServicePoint.ConnectionLeaseTimeout = ServicePointConnectionLeaseTimeout;
+                webRequest.ServicePoint.Expect100Continue = ServicePointExpect100Continue;
+                webRequest.ServicePoint.MaxIdleTime = ServicePointMaxIdleTime;
+                webRequest.ServicePoint.UseNagleAlgorithm = ServicePointUseNagleAlgorithm;
+            }
+            catch (Exception)
+            {
+                Log.Warning("ServicePoint not implemented in Net Core");
+            }
             // Uses text/plain unless a content type is configured; a POST without one switches to
             // form encoding below.
             webRequest.ContentType = String.IsNullOrEmpty(RequestContentType) ? "text/plain" : RequestContentType;
@@ -534,7 +554,7 @@ namespace syntax.Net.Web
             }
             else
             {
-                System.Net.NetworkCredential userCredentials = credential == null ? new NetworkCredential(credential.UserName, credential.Password) : credential;
+                System.Net.NetworkCredential userCredentials = credential != null ? new NetworkCredential(credential.UserName, credential.Password) : credential;
                 // Only Digest and Basic get an entry; any other method name leaves the cache
                 // empty, so no credential is sent.
                 var myCache = new CredentialCache();
