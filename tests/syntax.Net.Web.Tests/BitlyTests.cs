@@ -26,12 +26,12 @@ namespace syntax.Net.Web.Tests
         }
 
         [Fact]
-        public void ShortenUrl_AnswersEmptyOnRefusalAndLongLinkWhenUnreachable()
+        public void ShortenUrl_AnswersLongLinkOnRefusalOrWhenUnreachable()
         {
             using (var standIn = new LinkShortenerStandIn(TestServer.FreePort()))
             {
                 Bitly.ShortenEndpoint = standIn.Endpoint;
-                Assert.Equal("", Bitly.shortenUrl("http://127.0.0.1/page", ""));
+                Assert.Equal("http://127.0.0.1/page", Bitly.shortenUrl("http://127.0.0.1/page", ""));
             }
             Bitly.ShortenEndpoint = $"http://127.0.0.1:{TestServer.FreePort()}/v3/shorten";
             Assert.Equal("http://127.0.0.1/page", Bitly.shortenUrl("http://127.0.0.1/page", "token"));

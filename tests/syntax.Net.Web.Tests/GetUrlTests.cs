@@ -1,11 +1,15 @@
 /*
  * GetUrl on WebClient and WebHttpClient alike, against a local HttpListener: GET and POST, retries
- * with the error log and its totals, the error markers and texts, Basic credentials and binding to
- * a local address.
+ * with the error log and its totals, the error markers and texts, responses without a charset, the
+ * release of unread error responses, Basic credentials and binding to a local address.
  */
 using System.Collections.Concurrent;
+using System.IO;
 using System.Linq;
 using System.Net;
+using System.Net.Sockets;
+using System.Text;
+using System.Threading.Tasks;
 using Xunit;
 
 namespace syntax.Net.Web.Tests
@@ -119,6 +123,57 @@ namespace syntax.Net.Web.Tests
             Assert.Equal(503, error.Response.StatusCode);
             Assert.Equal("answer 1", error.Response.Content);
             Assert.StartsWith("ERROR: ", malformed.Content);
+        }
+
+        [Theory, MemberData(nameof(Clients))]
+        public void ResponseWithoutCharset_IsReadOnErrorAndOnSuccess(string client)
+        {
+            using var server = new TestServer(n => n == 1 ? 503 : 200, contentType: "application/json");
+            var p = TestServer.Parameters();
+            p.FetchRetries = 2;
+            p.DebugLevel = 2;
+            p.CollectStats = true;
+
+            WebClientResult result = TestServer.Fetch(client, server.Url, p);
+
+            Assert.Equal("answer 2", result.Content);
+            Assert.Equal("answer 1", Assert.Single(result.Detail.ErrorLog.Errors).Response.Content);
+        }
+
+        [Theory, MemberData(nameof(Clients))]
+        public void ErrorResponse_IsReleasedWhenNotRead(string client)
+        {
+            // A raw server that answers 500 and then waits for the client to close the connection.
+            var listener = new TcpListener(IPAddress.Loopback, 0);
+            listener.Start();
+            Task<bool> closedByClient = Task.Run(() =>
+            {
+                using TcpClient connection = listener.AcceptTcpClient();
+                connection.ReceiveTimeout = 5000;
+                NetworkStream stream = connection.GetStream();
+                var buffer = new byte[8192];
+                string request = "";
+                while (!request.Contains("\r\n\r\n"))
+                {
+                    request += Encoding.ASCII.GetString(buffer, 0, stream.Read(buffer, 0, buffer.Length));
+                }
+                byte[] answer = Encoding.ASCII.GetBytes("HTTP/1.1 500 Internal Server Error\r\nContent-Type: text/plain\r\nContent-Length: 4\r\n\r\nfail");
+                stream.Write(answer, 0, answer.Length);
+                try
+                {
+                    return stream.Read(buffer, 0, buffer.Length) == 0;
+                }
+                catch (IOException)
+                {
+                    return false;
+                }
+            });
+
+            WebClientResult result = TestServer.Fetch(client, $"http://127.0.0.1:{((IPEndPoint)listener.LocalEndpoint).Port}/", TestServer.Parameters());
+
+            Assert.Equal("-1", result.Content);
+            Assert.True(closedByClient.Result);
+            listener.Stop();
         }
 
         [Theory, MemberData(nameof(Clients))]

@@ -1,7 +1,7 @@
 /*
  * Test helpers: an HttpListener on 127.0.0.1 that records each request and answers it with the status
- * chosen for its number (1-based) and the body "answer <number>", and Fetch, which runs GetUrl on
- * WebClient or WebHttpClient as a caller does.
+ * chosen for its number (1-based), the given content type and the body "answer <number>", and Fetch,
+ * which runs GetUrl on WebClient or WebHttpClient as a caller does.
  */
 using System;
 using System.Collections.Generic;
@@ -28,10 +28,12 @@ namespace syntax.Net.Web.Tests
         public readonly string Url;
         private readonly HttpListener listener = new HttpListener();
         private readonly Func<int, int> statusOf;
+        private readonly string contentType;
 
-        public TestServer(Func<int, int> statusOf = null, AuthenticationSchemes schemes = AuthenticationSchemes.Anonymous)
+        public TestServer(Func<int, int> statusOf = null, AuthenticationSchemes schemes = AuthenticationSchemes.Anonymous, string contentType = "text/plain; charset=utf-8")
         {
             this.statusOf = statusOf ?? (n => 200);
+            this.contentType = contentType;
             Url = $"http://127.0.0.1:{FreePort()}/";
             listener.Prefixes.Add(Url);
             listener.AuthenticationSchemes = schemes;
@@ -79,7 +81,7 @@ namespace syntax.Net.Web.Tests
                 }
                 byte[] body = Encoding.UTF8.GetBytes("answer " + number);
                 context.Response.StatusCode = statusOf(number);
-                context.Response.ContentType = "text/plain; charset=utf-8";
+                context.Response.ContentType = contentType;
                 context.Response.ContentLength64 = body.Length;
                 context.Response.OutputStream.Write(body, 0, body.Length);
                 context.Response.Close();

@@ -1,6 +1,6 @@
 /*
  * Shortens a link through the public link-shortening service's REST endpoint. It returns the
- * original link when the HTTP call throws or answers with a non-OK status.
+ * original link when the HTTP call throws or answers with a non-OK status, in HTTP or in its JSON.
  */
 using Newtonsoft.Json;
 using System;
@@ -28,7 +28,7 @@ namespace syntax.Net.Web
 		/// </summary>
 		public static String shortenUrl(string longUrl, string accessToken)
 		{
-			string ret = "";
+			string ret = longUrl;
 
 			HttpWebRequest request = (HttpWebRequest)WebRequest.Create(
 				String.Format("{0}?access_token={1}&longUrl={2}", ShortenEndpoint, accessToken, HttpUtility.UrlEncode(longUrl)));
@@ -38,7 +38,7 @@ namespace syntax.Net.Web
 
 			try
 			{
-				HttpWebResponse response = (HttpWebResponse)request.GetResponse();
+				using HttpWebResponse response = (HttpWebResponse)request.GetResponse();
 
 				Convert.ToString((int)response.StatusCode);
 				if (response.StatusCode == System.Net.HttpStatusCode.OK)
@@ -49,7 +49,7 @@ namespace syntax.Net.Web
 					readStream.Close();
 					dynamic jsonResponse = JsonConvert.DeserializeObject(responseString);
 					// The service reports its own status in the JSON body, so HTTP 200 alone isn't
-					// taken as success; the short link is read from data.url.
+					// taken as success; the short link is read from data.url, else the long link stays.
 					if (Convert.ToInt32(jsonResponse["status_code"].Value) == 200)
 					{
 						ret = Convert.ToString(jsonResponse["data"]["url"].Value);

@@ -44,7 +44,7 @@ namespace syntax.Net.Web
         { get; set; }
         /// <summary>
         /// When null, request bodies are encoded as UTF-8 and responses are decoded with the
-        /// charset the response declares.
+        /// charset the response declares, or as UTF-8 when it declares none.
         /// </summary>
         public Encoding Encoding { get; set; }
         public string FetchMethod { get; set; }
@@ -153,6 +153,8 @@ namespace syntax.Net.Web
                         // reading.
                         using (System.Net.WebResponse webResponse = (System.Net.HttpWebResponse)webRequest.GetResponse())
                         {
+                            // A GET connects, and so binds, only in GetResponse.
+                            result.Detail.Request.LocalIpAddress = LocalIpAddress;
                             HttpWebResponse resp = ((HttpWebResponse)webResponse);
                             result.Detail.Response.ContentEncoding = resp.ContentEncoding;
                             result.Detail.Response.ContentLength = resp.ContentLength;
@@ -171,8 +173,8 @@ namespace syntax.Net.Web
                             }
 
                             // The configured Encoding wins; otherwise the response's CharacterSet
-                            // picks the decoder.
-                            using (System.IO.StreamReader webStreamReader = new System.IO.StreamReader(webResponse.GetResponseStream(), Encoding ?? Encoding.GetEncoding(resp.CharacterSet)))
+                            // picks the decoder, and UTF-8 is used when it names none.
+                            using (System.IO.StreamReader webStreamReader = new System.IO.StreamReader(webResponse.GetResponseStream(), Encoding ?? (String.IsNullOrEmpty(resp.CharacterSet) ? Encoding.UTF8 : Encoding.GetEncoding(resp.CharacterSet))))
                             {
                                 result.Content = webStreamReader.ReadToEnd();
                             }
@@ -194,7 +196,7 @@ namespace syntax.Net.Web
                             if (CollectStats && result.Detail.ErrorLog != null)
                             {
                                 result.Detail.ErrorLog.RequestContentLengthCumulated += webRequest.ContentLength;
-                                result.Detail.ErrorLog.ResponseContentLengthCumulated += resp.ContentLength;
+                                result.Detail.ErrorLog.ResponseContentLengthCumulated += result.Detail.Response.ContentLength;
                                 result.Detail.ErrorLog.RequestDurationCumulated += result.Detail.Request.Duration;
                             }
                             if (DebugLevel > 0 || Log.IsEnabled(LogEventLevel.Debug) || Log.IsEnabled(LogEventLevel.Verbose))
@@ -216,6 +218,7 @@ namespace syntax.Net.Web
                 }
                 catch (System.Net.WebException we)
                 {
+                    result.Detail.Request.Duration = TimeSpan.FromMilliseconds(Environment.TickCount - ts);
                     // Defaults for the error entry; they stay empty, 0 and NoContent unless the
                     // exception carries a response that is read below.
                     String responseStatus = string.Empty;
@@ -254,7 +257,7 @@ namespace syntax.Net.Web
                                     responseStatusCode = errorResponse.StatusCode;
                                     responseStatusMessage = errorResponse.StatusDescription;
                                     responseContentLength = errorResponse.ContentLength;
-                                    using (System.IO.StreamReader reader = new System.IO.StreamReader(errorResponse.GetResponseStream(), Encoding ?? Encoding.GetEncoding(errorResponse.CharacterSet)))
+                                    using (System.IO.StreamReader reader = new System.IO.StreamReader(errorResponse.GetResponseStream(), Encoding ?? (String.IsNullOrEmpty(errorResponse.CharacterSet) ? Encoding.UTF8 : Encoding.GetEncoding(errorResponse.CharacterSet))))
                                     {
                                         responseContent = reader.ReadToEnd();
                                     }
@@ -310,11 +313,14 @@ namespace syntax.Net.Web
                                 );
                             Log.Error("{0}:\n\nURL: {1}", operationIdentifier
                                 , url + "\n" + headers + " " + additionalInfo + " "
-                                + String.Format("ERROR: {0}\n[responseStatusMessage]\n{1}",
+                                + String.Format("ERROR: {0}\n{1}\n{2}",
                                 responseStatusCode,
+                                responseStatusMessage,
                                 responseContent) + "\n");
                         }
                     }
+                    // An error response that was not read above still holds its connection.
+                    we.Response?.Dispose();
                     // Content becomes either a readable NET ERROR text, with status and previous
                     // content added above DebugLevel 1, or the bare marker -1. Callers can tell a
                     // WebException from other failures, which give -2.
@@ -371,9 +377,9 @@ namespace syntax.Net.Web
                         if (DebugLevel > 0 || Log.IsEnabled(LogEventLevel.Debug))
                         {
                             // Logs the number of tries used so far: FetchRetries 3 and retriesLeft
-                            // 3 log "RETRY request (0 of 3)".
+                            // 3 log "RETRY request (1 of 3)".
                             Log.Information("{0}::\nRETRY request ({1} of {2})", operationIdentifier,
-                                FetchRetries - retriesLeft, FetchRetries);
+                                FetchRetries - retriesLeft + 1, FetchRetries);
                         }
                         retriesLeft--;
                         if (CollectStats)
@@ -392,6 +398,7 @@ namespace syntax.Net.Web
                 }
                 catch (Exception e)
                 {
+                    result.Detail.Request.Duration = TimeSpan.FromMilliseconds(Environment.TickCount - ts);
                     // Non-WebException failures, such as a malformed URL or an unknown response
                     // charset, are recorded with status -1 and never retried.
                     if (CollectStats)
@@ -432,7 +439,7 @@ namespace syntax.Net.Web
                     if (DebugLevel > 0 || Log.IsEnabled(LogEventLevel.Debug))
                     {
                         Log.Error("{0}:\n{1}/{2}: EXCEPTION E: {3}\nException Stack Trace: {4}\nURL: {5}\nStatus: {6}\nContent: {7}"
-                            , operationIdentifier, milliseconds, requestID, "", e.StackTrace, "",
+                            , operationIdentifier, milliseconds, requestID, e.Message, e.StackTrace, url,
                                                         result.Detail.Response.StatusCode,
                                                         result.Content);
                     }
@@ -566,6 +573,15 @@ namespace syntax.Net.Web
                 webRequest.PreAuthenticate = PreAuthenticate;
             }
 
+            //Apply user-provided headers (e.g. to set custom User-Agent), before any body is written
+            if (RequestHeaders != null)
+            {
+                foreach (var requestHeader in RequestHeaders.Keys)
+                {
+                    webRequest.Headers.Set(requestHeader, RequestHeaders[requestHeader]);
+                }
+            }
+
             if (postData != null && postData != "")
             {
                 // ContentLength counts encoded bytes, not characters: "a=1" is 3 bytes in UTF-8,
@@ -582,14 +598,6 @@ namespace syntax.Net.Web
                 using (var stream = webRequest.GetRequestStream())
                 {
                     stream.Write(data, 0, data.Length);
-                }
-            }
-            //Apply user-provided headers (e.g. to set custom User-Agent)
-            if (RequestHeaders != null)
-            {
-                foreach (var requestHeader in RequestHeaders.Keys)
-                {
-                    webRequest.Headers.Set(requestHeader, RequestHeaders[requestHeader]);
                 }
             }
 

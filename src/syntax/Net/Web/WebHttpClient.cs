@@ -41,7 +41,7 @@ namespace syntax.Net.Web
         public ConcurrentDictionary<string, string> RequestHeaders { get; set; }
         /// <summary>
         /// When null, POST bodies are encoded as UTF-8 and responses are decoded with the charset
-        /// the server declared.
+        /// the server declared, or as UTF-8 when it declared none.
         /// </summary>
         public Encoding Encoding { get; set; }
         public string FetchMethod { get; set; }
@@ -166,6 +166,8 @@ namespace syntax.Net.Web
                         // ServicePoint.
                         using (WebResponse rawResponse = request.GetResponse())
                         {
+                            // A GET connects, and so binds, only in GetResponse.
+                            result.Detail.Request.LocalIpAddress = this.LocalIpAddress;
                             HttpWebResponse response = (HttpWebResponse)rawResponse;
                             result.Detail.Response.ContentEncoding = response.ContentEncoding;
                             result.Detail.Response.ContentLength = response.ContentLength;
@@ -180,10 +182,11 @@ namespace syntax.Net.Web
                                 Log.Information("{0}:\nGetUrl FAILURE: Status = {1}/{2})", operationIdentifier, result.Detail.Response.StatusCode, response.StatusCode.ToString());
                             }
 
-                            // A configured Encoding overrides the charset the server declared.
+                            // A configured Encoding overrides the charset the server declared; with
+                            // neither, the body is read as UTF-8.
                             using (var sw = new StreamReader(
                                 rawResponse.GetResponseStream(),
-                                Encoding ?? Encoding.GetEncoding(response.CharacterSet)))
+                                Encoding ?? (string.IsNullOrEmpty(response.CharacterSet) ? Encoding.UTF8 : Encoding.GetEncoding(response.CharacterSet))))
                             {
                                 result.Content = sw.ReadToEnd();
                             }
@@ -205,7 +208,7 @@ namespace syntax.Net.Web
                             if (CollectStats && result.Detail.ErrorLog != null)
                             {
                                 result.Detail.ErrorLog.RequestContentLengthCumulated += request.ContentLength;
-                                result.Detail.ErrorLog.ResponseContentLengthCumulated += response.ContentLength;
+                                result.Detail.ErrorLog.ResponseContentLengthCumulated += result.Detail.Response.ContentLength;
                                 result.Detail.ErrorLog.RequestDurationCumulated += result.Detail.Request.Duration;
                             }
 
@@ -225,6 +228,7 @@ namespace syntax.Net.Web
                 }
                 catch (WebException exceptionWev)
                 {
+                    result.Detail.Request.Duration = TimeSpan.FromMilliseconds(Environment.TickCount - tickCount);
                     // These defaults stay when no error response is read below, and they then go
                     // into the error record as they are.
                     string message = string.Empty;
@@ -263,7 +267,7 @@ namespace syntax.Net.Web
 
                                     using (var sw = new StreamReader(
                                         response.GetResponseStream(),
-                                        Encoding ?? Encoding.GetEncoding(response.CharacterSet)))
+                                        Encoding ?? (string.IsNullOrEmpty(response.CharacterSet) ? Encoding.UTF8 : Encoding.GetEncoding(response.CharacterSet))))
                                     {
                                         responseContent = sw.ReadToEnd();
                                     }
@@ -298,6 +302,8 @@ namespace syntax.Net.Web
                             Log.Error("{0}:\n\nURL: {1}", operationIdentifier, url + "\n" + headers + " " + debuginfo + " " + $"ERROR: { statusCode}\n{responseStatusMessage}\n{responseContent}" + "\n");
                         }
                     }
+                    // An error response that was not read above still holds its connection.
+                    exceptionWev.Response?.Dispose();
 
                     // Content gets readable error text only under debug logging; otherwise it is
                     // "-1", which marks a WebException, as "-2" marks any other exception below.
@@ -350,7 +356,7 @@ namespace syntax.Net.Web
                     {
                         if (DebugLevel > 0 || Log.IsEnabled(LogEventLevel.Debug))
                         {
-                            Log.Information("{0}::\nRETRY request ({1} of {2})", operationIdentifier, FetchRetries - retriesLeft, FetchRetries);
+                            Log.Information("{0}::\nRETRY request ({1} of {2})", operationIdentifier, FetchRetries - retriesLeft + 1, FetchRetries);
                         }
                         retriesLeft--;
                         // ErrorLog is non-null here because the CollectStats branch above created
@@ -368,6 +374,7 @@ namespace syntax.Net.Web
                 }
                 catch (System.Exception exceptionSex)
                 {
+                    result.Detail.Request.Duration = TimeSpan.FromMilliseconds(Environment.TickCount - tickCount);
                     // Any other exception is recorded with -1 status codes and ends the attempts
                     // without a retry.
                     if (CollectStats)
@@ -408,7 +415,7 @@ namespace syntax.Net.Web
 
                     if (DebugLevel > 0 || Log.IsEnabled(LogEventLevel.Debug))
                     {
-                        Log.Error("{0}:\n{1}/{2}: EXCEPTION E: {3}\nException Stack Trace: {4}\nURL: {5}\nStatus: {6}\nContent: {7}", operationIdentifier, unixTimestamp, id, "", exceptionSex.StackTrace, "", result.Detail.Response.StatusCode, result.Content);
+                        Log.Error("{0}:\n{1}/{2}: EXCEPTION E: {3}\nException Stack Trace: {4}\nURL: {5}\nStatus: {6}\nContent: {7}", operationIdentifier, unixTimestamp, id, exceptionSex.Message, exceptionSex.StackTrace, url, result.Detail.Response.StatusCode, result.Content);
                     }
                     // Without debug logging, Content becomes "-2".
                     result.Content = DebugLevel > 0 || Log.IsEnabled(LogEventLevel.Debug) ? $"ERROR: {exceptionSex.Message}\n\n{exceptionSex.StackTrace}{(DebugLevel > 1 || Log.IsEnabled(LogEventLevel.Debug) || Log.IsEnabled(LogEventLevel.Verbose) ? $"\n\n++++++++++++++++++++++++++++++++++++\n\nResponse status: {result.Detail.Response.StatusCode}\n\nContent: {result.Content}" : "")}" : "-2";
@@ -555,6 +562,15 @@ namespace syntax.Net.Web
                 request.PreAuthenticate = PreAuthenticate; // requires CredentialCache if true
             }
 
+            // Headers go on before any body is written.
+            if (this.RequestHeaders != null)
+            {
+                foreach (var header in this.RequestHeaders.Keys)
+                {
+                    request.Headers.Set(header, this.RequestHeaders[header]);
+                }
+            }
+
             byte[] bytes;
             // Null or empty postData keeps the default GET method and sends no body.
             if (!string.IsNullOrEmpty(postData))
@@ -574,14 +590,6 @@ namespace syntax.Net.Web
                 using (Stream requestStream = request.GetRequestStream())
                 {
                     requestStream.Write(bytes, 0, bytes.Length);
-                }
-            }
-
-            if (this.RequestHeaders != null)
-            {
-                foreach (var header in this.RequestHeaders.Keys)
-                {
-                    request.Headers.Set(header, this.RequestHeaders[header]);
                 }
             }
 
