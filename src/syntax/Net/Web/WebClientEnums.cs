@@ -2,13 +2,6 @@
  * Defines ClientPreference, which names client implementations, and ResponseCategory, the status
  * classes GetUrl compares against Success to log failures.
  */
-using Newtonsoft.Json;
-using Serilog;
-using Serilog.Events;
-using System.Collections.Concurrent;
-using syntax.Net.Web;
-using Microsoft.CodeAnalysis;
-
 namespace syntax.Net.Web
 {
     public enum ClientPreference
