@@ -15,8 +15,8 @@ internal sealed partial class RefSafetyRulesAttribute : Attribute
 {
     public readonly int Version;
 
-    public RefSafetyRulesAttribute(int k)
+    public RefSafetyRulesAttribute(int version)
     {
-        this.Version = k;
+        this.Version = version;
     }
 }

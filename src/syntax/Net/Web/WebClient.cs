@@ -117,16 +117,16 @@ namespace syntax.Net.Web
             {
                 // Used only as a log tag: the same URL gives the same tag within one process run.
                 String requestID = url.GetHashCode().ToString();
-                int milliseconds = 0;
-                int ts;
+                int unixTimestamp = 0;
+                int tickCount;
 
                 // Whole seconds since the Unix epoch by the local clock, used only to tag log
                 // lines.
-                milliseconds = (int)Math.Round(DateTime.Now.Subtract(new DateTime(1970, 1, 1, 0, 0, 0)).TotalSeconds);
+                unixTimestamp = (int)Math.Round(DateTime.Now.Subtract(new DateTime(1970, 1, 1, 0, 0, 0)).TotalSeconds);
                 System.Net.HttpWebRequest webRequest = null;
                 // Start mark in TickCount milliseconds for Request.Duration; it is taken before
                 // the request is built, so the duration includes writing any POST body.
-                ts = Environment.TickCount;
+                tickCount = Environment.TickCount;
                 try
                 {
                     // Building the request already writes the POST body, so connection and send
@@ -137,7 +137,7 @@ namespace syntax.Net.Web
                         if (DebugLevel > 3 || Log.IsEnabled(LogEventLevel.Verbose))
                         {
                             Log.Information("{0}:\n{1}/{2}: INFO {3}: ConL/CurCon = {4}/{5}/{6})"
-                                , operationIdentifier, milliseconds, requestID, "", webRequest.ServicePoint.ConnectionLimit, webRequest.ServicePoint.CurrentConnections, webRequest.ServicePoint.ReceiveBufferSize);
+                                , operationIdentifier, unixTimestamp, requestID, "", webRequest.ServicePoint.ConnectionLimit, webRequest.ServicePoint.CurrentConnections, webRequest.ServicePoint.ReceiveBufferSize);
                         }
                         // Request details are recorded before sending so they are present even if
                         // GetResponse throws.
@@ -189,7 +189,7 @@ namespace syntax.Net.Web
                             result.Detail.Response.Content = result.Content;
                             // Elapsed TickCount milliseconds: for example, a start of 1000 and a
                             // current value of 1250 give 250 ms.
-                            result.Detail.Request.Duration = TimeSpan.FromMilliseconds(Environment.TickCount - ts);
+                            result.Detail.Request.Duration = TimeSpan.FromMilliseconds(Environment.TickCount - tickCount);
                             // Totals are added only when an ErrorLog already exists, which happens
                             // after an earlier failed try created it or when the caller passed a
                             // result carrying one.
@@ -218,10 +218,10 @@ namespace syntax.Net.Web
                 }
                 catch (System.Net.WebException we)
                 {
-                    result.Detail.Request.Duration = TimeSpan.FromMilliseconds(Environment.TickCount - ts);
+                    result.Detail.Request.Duration = TimeSpan.FromMilliseconds(Environment.TickCount - tickCount);
                     // Defaults for the error entry; they stay empty, 0 and NoContent unless the
                     // exception carries a response that is read below.
-                    String responseStatus = string.Empty;
+                    String message = string.Empty;
                     String responseStatusMessage = string.Empty;
                     String responseContent = String.Empty;
                     Int64 responseContentLength = 0;
@@ -230,14 +230,14 @@ namespace syntax.Net.Web
                     // failures use the exception message.
                     if (we.Status == WebExceptionStatus.Timeout)
                     {
-                        responseStatus = "Timeout after: " + RequestTimeout;
+                        message = "Timeout after: " + RequestTimeout;
                     }
                     if (DebugLevel > 0 || Log.IsEnabled(LogEventLevel.Debug))
                     {
                         if (webRequest != null)
                         {
                             Log.Error("{0}:\nPort {1}: EXCEPTION WE: {2} ({3}/{4}/{5})"
-                                , operationIdentifier, webRequest.ServicePoint.Address.Port, responseStatus == "" ? we.Message : responseStatus
+                                , operationIdentifier, webRequest.ServicePoint.Address.Port, message == "" ? we.Message : message
                             , webRequest.ServicePoint.ConnectionLimit, webRequest.ServicePoint.CurrentConnections, webRequest.ServicePoint.IdleSince);
                         }
                         else
@@ -325,7 +325,7 @@ namespace syntax.Net.Web
                     // content added above DebugLevel 1, or the bare marker -1. Callers can tell a
                     // WebException from other failures, which give -2.
                     result.Content = DebugLevel > 0 || Log.IsEnabled(LogEventLevel.Debug) ? String.Format("NET ERROR: {0}{1}",
-                                                    (responseStatus == "" ? we.Message : responseStatus),
+                                                    (message == "" ? we.Message : message),
                                                     (DebugLevel > 1 ? String.Format("\n\n++++++++++++++++++++++++++++++++++++\n\nResponse status: {0}\n\nContent: {1}",
                                                     result.Detail.Response.StatusCode,
                                                     result.Content) : "")
@@ -398,7 +398,7 @@ namespace syntax.Net.Web
                 }
                 catch (Exception e)
                 {
-                    result.Detail.Request.Duration = TimeSpan.FromMilliseconds(Environment.TickCount - ts);
+                    result.Detail.Request.Duration = TimeSpan.FromMilliseconds(Environment.TickCount - tickCount);
                     // Non-WebException failures, such as a malformed URL or an unknown response
                     // charset, are recorded with status -1 and never retried.
                     if (CollectStats)
@@ -439,7 +439,7 @@ namespace syntax.Net.Web
                     if (DebugLevel > 0 || Log.IsEnabled(LogEventLevel.Debug))
                     {
                         Log.Error("{0}:\n{1}/{2}: EXCEPTION E: {3}\nException Stack Trace: {4}\nURL: {5}\nStatus: {6}\nContent: {7}"
-                            , operationIdentifier, milliseconds, requestID, e.Message, e.StackTrace, url,
+                            , operationIdentifier, unixTimestamp, requestID, e.Message, e.StackTrace, url,
                                                         result.Detail.Response.StatusCode,
                                                         result.Content);
                     }
@@ -465,7 +465,7 @@ namespace syntax.Net.Web
                 if (DebugLevel > 3 || Log.IsEnabled(LogEventLevel.Verbose))
                 {
                     Log.Information("{0}:\n{1}/{2}: Returning on ({3})"
-                        , operationIdentifier, milliseconds, requestID, "");
+                        , operationIdentifier, unixTimestamp, requestID, "");
                 }
             }
             return result;

@@ -184,11 +184,11 @@ namespace syntax.Net.Web
 
                             // A configured Encoding overrides the charset the server declared; with
                             // neither, the body is read as UTF-8.
-                            using (var sw = new StreamReader(
+                            using (var reader = new StreamReader(
                                 rawResponse.GetResponseStream(),
                                 Encoding ?? (string.IsNullOrEmpty(response.CharacterSet) ? Encoding.UTF8 : Encoding.GetEncoding(response.CharacterSet))))
                             {
-                                result.Content = sw.ReadToEnd();
+                                result.Content = reader.ReadToEnd();
                             }
                             // -1 means the server sent no length; the fallback counts decoded
                             // characters, so a chunked body "hello" gets 5.
@@ -226,7 +226,7 @@ namespace syntax.Net.Web
                         }
                     }
                 }
-                catch (WebException exceptionWev)
+                catch (WebException webException)
                 {
                     result.Detail.Request.Duration = TimeSpan.FromMilliseconds(Environment.TickCount - tickCount);
                     // These defaults stay when no error response is read below, and they then go
@@ -237,7 +237,7 @@ namespace syntax.Net.Web
                     long responseLength = 0;
                     HttpStatusCode statusCode = HttpStatusCode.NoContent;
 
-                    if (exceptionWev.Status == WebExceptionStatus.Timeout)
+                    if (webException.Status == WebExceptionStatus.Timeout)
                     {
                         message = $"Timeout after: {RequestTimeout}";
                     }
@@ -246,7 +246,7 @@ namespace syntax.Net.Web
                     {
                         if (request != null)
                         {
-                            Log.Error("{0}:\nPort {1}: EXCEPTION WE: {2} ({3}/{4}/{5})", operationIdentifier, request.ServicePoint.Address.Port, message == "" ? exceptionWev.Message : message, request.ServicePoint.ConnectionLimit, request.ServicePoint.CurrentConnections, request.ServicePoint.IdleSince);
+                            Log.Error("{0}:\nPort {1}: EXCEPTION WE: {2} ({3}/{4}/{5})", operationIdentifier, request.ServicePoint.Address.Port, message == "" ? webException.Message : message, request.ServicePoint.ConnectionLimit, request.ServicePoint.CurrentConnections, request.ServicePoint.IdleSince);
                         }
                         else {
                             Log.Error("{0}:\nEXCEPTION WE", operationIdentifier);
@@ -256,20 +256,20 @@ namespace syntax.Net.Web
                         // logging level is active.
                         if (DebugLevel > 1 || Log.IsEnabled(LogEventLevel.Debug))
                         {
-                            if (exceptionWev.Response != null)
+                            if (webException.Response != null)
                             {
                                 // Disposing the error response releases its connection too.
-                                using (HttpWebResponse response = (HttpWebResponse)exceptionWev.Response)
+                                using (HttpWebResponse response = (HttpWebResponse)webException.Response)
                                 {
                                     statusCode = response.StatusCode;
                                     responseStatusMessage = response.StatusDescription;
                                     responseLength = response.ContentLength;
 
-                                    using (var sw = new StreamReader(
+                                    using (var reader = new StreamReader(
                                         response.GetResponseStream(),
                                         Encoding ?? (string.IsNullOrEmpty(response.CharacterSet) ? Encoding.UTF8 : Encoding.GetEncoding(response.CharacterSet))))
                                     {
-                                        responseContent = sw.ReadToEnd();
+                                        responseContent = reader.ReadToEnd();
                                     }
                                     if (responseLength < 0)
                                     {
@@ -303,13 +303,13 @@ namespace syntax.Net.Web
                         }
                     }
                     // An error response that was not read above still holds its connection.
-                    exceptionWev.Response?.Dispose();
+                    webException.Response?.Dispose();
 
                     // Content gets readable error text only under debug logging; otherwise it is
                     // "-1", which marks a WebException, as "-2" marks any other exception below.
                     // The DebugLevel above 1 suffix shows the status and content already on the
                     // result, not the error response read above.
-                    result.Content = DebugLevel > 0 || Log.IsEnabled(LogEventLevel.Debug) ? $"NET ERROR: {(message == "" ? exceptionWev.Message : message)}{(DebugLevel > 1 ? $"\n\n++++++++++++++++++++++++++++++++++++\n\nResponse status: {result.Detail.Response.StatusCode}\n\nContent: {result.Content}" : "")}" : "-1";
+                    result.Content = DebugLevel > 0 || Log.IsEnabled(LogEventLevel.Debug) ? $"NET ERROR: {(message == "" ? webException.Message : message)}{(DebugLevel > 1 ? $"\n\n++++++++++++++++++++++++++++++++++++\n\nResponse status: {result.Detail.Response.StatusCode}\n\nContent: {result.Content}" : "")}" : "-1";
 
                     if (CollectStats)
                     {
@@ -343,9 +343,9 @@ namespace syntax.Net.Web
                             },
                             Exception = new WebClientResultException()
                             {
-                                Type = exceptionWev.GetType(),
-                                Message = exceptionWev.Message,
-                                StatusCode = (int)exceptionWev.Status
+                                Type = webException.GetType(),
+                                Message = webException.Message,
+                                StatusCode = (int)webException.Status
                             }
                         });
                     }
@@ -372,7 +372,7 @@ namespace syntax.Net.Web
                         return result;
                     }
                 }
-                catch (System.Exception exceptionSex)
+                catch (System.Exception exception)
                 {
                     result.Detail.Request.Duration = TimeSpan.FromMilliseconds(Environment.TickCount - tickCount);
                     // Any other exception is recorded with -1 status codes and ends the attempts
@@ -406,8 +406,8 @@ namespace syntax.Net.Web
                             },
                             Exception = new WebClientResultException()
                             {
-                                Type = exceptionSex.GetType(),
-                                Message = exceptionSex.Message,
+                                Type = exception.GetType(),
+                                Message = exception.Message,
                                 StatusCode = -1
                             }
                         });
@@ -415,10 +415,10 @@ namespace syntax.Net.Web
 
                     if (DebugLevel > 0 || Log.IsEnabled(LogEventLevel.Debug))
                     {
-                        Log.Error("{0}:\n{1}/{2}: EXCEPTION E: {3}\nException Stack Trace: {4}\nURL: {5}\nStatus: {6}\nContent: {7}", operationIdentifier, unixTimestamp, id, exceptionSex.Message, exceptionSex.StackTrace, url, result.Detail.Response.StatusCode, result.Content);
+                        Log.Error("{0}:\n{1}/{2}: EXCEPTION E: {3}\nException Stack Trace: {4}\nURL: {5}\nStatus: {6}\nContent: {7}", operationIdentifier, unixTimestamp, id, exception.Message, exception.StackTrace, url, result.Detail.Response.StatusCode, result.Content);
                     }
                     // Without debug logging, Content becomes "-2".
-                    result.Content = DebugLevel > 0 || Log.IsEnabled(LogEventLevel.Debug) ? $"ERROR: {exceptionSex.Message}\n\n{exceptionSex.StackTrace}{(DebugLevel > 1 || Log.IsEnabled(LogEventLevel.Debug) || Log.IsEnabled(LogEventLevel.Verbose) ? $"\n\n++++++++++++++++++++++++++++++++++++\n\nResponse status: {result.Detail.Response.StatusCode}\n\nContent: {result.Content}" : "")}" : "-2";
+                    result.Content = DebugLevel > 0 || Log.IsEnabled(LogEventLevel.Debug) ? $"ERROR: {exception.Message}\n\n{exception.StackTrace}{(DebugLevel > 1 || Log.IsEnabled(LogEventLevel.Debug) || Log.IsEnabled(LogEventLevel.Verbose) ? $"\n\n++++++++++++++++++++++++++++++++++++\n\nResponse status: {result.Detail.Response.StatusCode}\n\nContent: {result.Content}" : "")}" : "-2";
                     return result;
                 }
                 finally
@@ -602,7 +602,7 @@ namespace syntax.Net.Web
         /// </summary>
         private IPEndPoint BindIPEndPointCallback(ServicePoint servicePoint, IPEndPoint remoteEndPoint, int retryCount)
         {
-            IPEndPoint ipep = null;
+            IPEndPoint ipEndPoint = null;
 
             // After more than 10 failed binds for one connection, it gives up and returns null so
             // the ServicePoint binds on its own.
@@ -623,29 +623,29 @@ namespace syntax.Net.Web
             {
                 if (this.LoadBalancerIPs == null)
                 {
-                    ipep = GetIpEndpointAny();
+                    ipEndPoint = GetIpEndpointAny();
                     source = "any";
                 }
                 else
                 {
                     // ToArray takes a snapshot of the concurrent bag for the random pick.
-                    ipep = GetIpEndpointRandom(this.LoadBalancerIPs.ToArray());
+                    ipEndPoint = GetIpEndpointRandom(this.LoadBalancerIPs.ToArray());
                     source = $"random from {LoadBalancerIPs.Count} LB IPs";
                 }
             }
             else
             {
-                ipep = GetIpEndpointSpecific(this.IpAdress);
+                ipEndPoint = GetIpEndpointSpecific(this.IpAdress);
                 source = "dedicated";
             }
 
             if (this.DebugLevel > 1 || Log.IsEnabled(LogEventLevel.Verbose))
             {
-                Log.Information("Assigned IP {0}:{1} ({2})", ipep.Address.ToString(), ipep.Port, source);
+                Log.Information("Assigned IP {0}:{1} ({2})", ipEndPoint.Address.ToString(), ipEndPoint.Port, source);
             }
-            this.LocalIpAddress = ipep.Address.ToString();
+            this.LocalIpAddress = ipEndPoint.Address.ToString();
 
-            return ipep;
+            return ipEndPoint;
         }
 
         /// <summary>
@@ -655,15 +655,15 @@ namespace syntax.Net.Web
         /// </summary>
         private IPEndPoint GetIpEndpointRandom(IPAddress[] localIpAddresses)
         {
-            int guid = Guid.NewGuid().GetHashCode();
-            int random = new Random(guid).Next(0, localIpAddresses.Length);
+            int seed = Guid.NewGuid().GetHashCode();
+            int pickIndex = new Random(seed).Next(0, localIpAddresses.Length);
             if (this.DebugLevel > 1 || Log.IsEnabled(LogEventLevel.Verbose))
             {
-                Log.Information("Random IP out of {0} items: {1}/{2}", localIpAddresses.Length, random, guid);
+                Log.Information("Random IP out of {0} items: {1}/{2}", localIpAddresses.Length, pickIndex, seed);
             }
             // Port 0 lets the operating system pick a free local port; the two helpers below do
             // the same.
-            IPEndPoint ipEndpoint = new IPEndPoint(localIpAddresses[random], 0);
+            IPEndPoint ipEndpoint = new IPEndPoint(localIpAddresses[pickIndex], 0);
             this.LocalIpAddress = ipEndpoint.Address.ToString();
             return ipEndpoint;
         }
