@@ -40,7 +40,6 @@ namespace syntax.Net.Web
 			{
 				using HttpWebResponse response = (HttpWebResponse)request.GetResponse();
 
-				Convert.ToString((int)response.StatusCode);
 				if (response.StatusCode == System.Net.HttpStatusCode.OK)
 				{
 					Stream responseStream = response.GetResponseStream();

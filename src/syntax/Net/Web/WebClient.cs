@@ -9,8 +9,6 @@
  * Settings and LocalIpAddress are instance state, so each call with non-null parameters overwrites
  * what earlier calls used.
  */
-using Newtonsoft.Json;
-using Newtonsoft.Json.Linq;
 using Serilog;
 using Serilog.Events;
 using System;
@@ -117,16 +115,14 @@ namespace syntax.Net.Web
             {
                 // Used only as a log tag: the same URL gives the same tag within one process run.
                 String requestID = url.GetHashCode().ToString();
-                int unixTimestamp = 0;
-                int tickCount;
 
                 // Whole seconds since the Unix epoch by the local clock, used only to tag log
                 // lines.
-                unixTimestamp = (int)Math.Round(DateTime.Now.Subtract(new DateTime(1970, 1, 1, 0, 0, 0)).TotalSeconds);
+                int unixTimestamp = (int)Math.Round(DateTime.Now.Subtract(DateTime.UnixEpoch).TotalSeconds);
                 System.Net.HttpWebRequest webRequest = null;
                 // Start mark in TickCount milliseconds for Request.Duration; it is taken before
                 // the request is built, so the duration includes writing any POST body.
-                tickCount = Environment.TickCount;
+                int tickCount = Environment.TickCount;
                 try
                 {
                     // Building the request already writes the POST body, so connection and send
@@ -151,30 +147,29 @@ namespace syntax.Net.Web
                         // GetResponse throws WebException for 4xx and 5xx statuses and hands the
                         // response to the catch below; the using releases the response after
                         // reading.
-                        using (System.Net.WebResponse webResponse = (System.Net.HttpWebResponse)webRequest.GetResponse())
+                        using (HttpWebResponse webResponse = (HttpWebResponse)webRequest.GetResponse())
                         {
                             // A GET connects, and so binds, only in GetResponse.
                             result.Detail.Request.LocalIpAddress = LocalIpAddress;
-                            HttpWebResponse resp = ((HttpWebResponse)webResponse);
-                            result.Detail.Response.ContentEncoding = resp.ContentEncoding;
-                            result.Detail.Response.ContentLength = resp.ContentLength;
-                            result.Detail.Response.ContentType = resp.ContentType;
-                            result.Detail.Response.IsFromCache = resp.IsFromCache;
-                            result.Detail.Response.StatusCode = (int)resp.StatusCode;
+                            result.Detail.Response.ContentEncoding = webResponse.ContentEncoding;
+                            result.Detail.Response.ContentLength = webResponse.ContentLength;
+                            result.Detail.Response.ContentType = webResponse.ContentType;
+                            result.Detail.Response.IsFromCache = webResponse.IsFromCache;
+                            result.Detail.Response.StatusCode = (int)webResponse.StatusCode;
                             // Status mirrors StatusCode as the enum so callers can use either one.
-                            result.Detail.Response.Status = (HttpStatusCode)result.Detail.Response.StatusCode;
+                            result.Detail.Response.Status = webResponse.StatusCode;
 
                             // Reached only by non-2xx statuses that GetResponse returns without
                             // throwing; the body is still read and stored.
                             if (result.GetyResponseStatusCategory() != ResponseCategory.Success)
                             {
                                 Log.Information("{0}:\nGetUrl FAILURE: Status = {1}/{2})"
-                                    , operationIdentifier, result.Detail.Response.StatusCode, resp.StatusCode.ToString());
+                                    , operationIdentifier, result.Detail.Response.StatusCode, webResponse.StatusCode.ToString());
                             }
 
                             // The configured Encoding wins; otherwise the response's CharacterSet
                             // picks the decoder, and UTF-8 is used when it names none.
-                            using (System.IO.StreamReader webStreamReader = new System.IO.StreamReader(webResponse.GetResponseStream(), Encoding ?? (String.IsNullOrEmpty(resp.CharacterSet) ? Encoding.UTF8 : Encoding.GetEncoding(resp.CharacterSet))))
+                            using (System.IO.StreamReader webStreamReader = new System.IO.StreamReader(webResponse.GetResponseStream(), Encoding ?? (String.IsNullOrEmpty(webResponse.CharacterSet) ? Encoding.UTF8 : Encoding.GetEncoding(webResponse.CharacterSet))))
                             {
                                 result.Content = webStreamReader.ReadToEnd();
                             }

@@ -8,7 +8,6 @@
  * address in LocalIpAddress for the result detail. Settings and LocalIpAddress are per-instance
  * state that every call overwrites, so concurrent calls on one instance share them.
  */
-using Newtonsoft.Json;
 using Serilog;
 using Serilog.Events;
 using System;
@@ -117,7 +116,7 @@ namespace syntax.Net.Web
             // error log and counters build up across attempts.
             if (result == null)
             {
-                result = new WebClientResult() { };
+                result = new WebClientResult();
             }
             // Set before the retriesLeft check, so even a call with no attempts left returns a
             // result tagged with the operation.
@@ -134,7 +133,7 @@ namespace syntax.Net.Web
             {
                 // id and unixTimestamp only tag log lines.
                 string id = url.GetHashCode().ToString();
-                long unixTimestamp = (long)Math.Round(DateTime.Now.Subtract(new DateTime(1970, 1, 1, 0, 0, 0)).TotalSeconds);
+                long unixTimestamp = (long)Math.Round(DateTime.Now.Subtract(DateTime.UnixEpoch).TotalSeconds);
 
                 HttpWebRequest request = null;
                 // Millisecond tick baseline for this attempt's duration.
@@ -164,17 +163,16 @@ namespace syntax.Net.Web
 
                         // Disposing the response frees its connection for reuse by the
                         // ServicePoint.
-                        using (WebResponse rawResponse = request.GetResponse())
+                        using (HttpWebResponse response = (HttpWebResponse)request.GetResponse())
                         {
                             // A GET connects, and so binds, only in GetResponse.
                             result.Detail.Request.LocalIpAddress = this.LocalIpAddress;
-                            HttpWebResponse response = (HttpWebResponse)rawResponse;
                             result.Detail.Response.ContentEncoding = response.ContentEncoding;
                             result.Detail.Response.ContentLength = response.ContentLength;
                             result.Detail.Response.ContentType = response.ContentType;
                             result.Detail.Response.IsFromCache = response.IsFromCache;
                             result.Detail.Response.StatusCode = (int)response.StatusCode;
-                            result.Detail.Response.Status = (HttpStatusCode)result.Detail.Response.StatusCode;
+                            result.Detail.Response.Status = response.StatusCode;
                             // HttpWebRequest reports error statuses by throwing WebException, so
                             // this logs only non-success statuses that come back without throwing.
                             if (result.GetyResponseStatusCategory() != ResponseCategory.Success)
@@ -185,7 +183,7 @@ namespace syntax.Net.Web
                             // A configured Encoding overrides the charset the server declared; with
                             // neither, the body is read as UTF-8.
                             using (var reader = new StreamReader(
-                                rawResponse.GetResponseStream(),
+                                response.GetResponseStream(),
                                 Encoding ?? (string.IsNullOrEmpty(response.CharacterSet) ? Encoding.UTF8 : Encoding.GetEncoding(response.CharacterSet))))
                             {
                                 result.Content = reader.ReadToEnd();
@@ -481,11 +479,9 @@ namespace syntax.Net.Web
         /// </summary>
         private HttpWebRequest GenerateHttpWebRequest(string url, NetworkCredential credential, string postData)
         {
-            HttpWebRequest request;
-
             // new Uri throws for an invalid URL, and GetUrl's general catch then records that
             // exception.
-            request = (HttpWebRequest)WebRequest.Create(new Uri(url));
+            HttpWebRequest request = (HttpWebRequest)WebRequest.Create(new Uri(url));
             request.ProtocolVersion = HttpVersion.Version11;
             // A fresh cookie container per request, so cookies never carry over between attempts
             // or calls.
@@ -549,8 +545,7 @@ namespace syntax.Net.Web
                 // The cache maps this URL and scheme to the credential copied above, which keeps
                 // only user name and password; a scheme other than Basic or Digest, compared
                 // case-sensitively, leaves the cache empty, so no credentials are offered.
-                CredentialCache cache;
-                cache = new CredentialCache();
+                CredentialCache cache = new CredentialCache();
                 if (this.AuthenticationMethod == "Digest" || this.AuthenticationMethod == "Basic")
                 {
                     cache.Add(new Uri(url), this.AuthenticationMethod, networkCredential);
@@ -571,12 +566,11 @@ namespace syntax.Net.Web
                 }
             }
 
-            byte[] bytes;
             // Null or empty postData keeps the default GET method and sends no body.
             if (!string.IsNullOrEmpty(postData))
             {
                 // Body bytes use the configured Encoding, or UTF-8 when there is none.
-                bytes = this.Encoding == null ? System.Text.Encoding.UTF8.GetBytes(postData) : this.Encoding.GetBytes(postData);
+                byte[] bytes = this.Encoding == null ? System.Text.Encoding.UTF8.GetBytes(postData) : this.Encoding.GetBytes(postData);
 
                 if (string.IsNullOrEmpty(this.RequestContentType))
                 {
