@@ -67,7 +67,7 @@ namespace syntax.Net.Web
 					using (var stream = webEx.Response.GetResponseStream())
 					using (var reader = new StreamReader(stream, Encoding.GetEncoding("utf-8")))
 					{
-						var response = reader.ReadToEnd();
+						reader.ReadToEnd();
 					}
 				}
 				return longUrl;
